@@ -170,12 +170,6 @@ namespace CheckAml
                         if (dob != null && dob != "")
                         {
                             dob = dob.Trim();
-                            // Apostrophes in names become "&quot" before the query is built. So
-                            // the XPath compares that replaced text with the FirstName/LastName
-                            // values in the file. The change is made on the tracked entity and can
-                            // be saved by the SaveChanges calls below.
-                            h.Fname = h.Fname.Replace("'", "&quot");
-                            h.Lname = h.Lname.Replace("'", "&quot");
                             // DOB is stored as ddMMyyyy text; anything else throws and ends the
                             // whole run. Example: "05031980" gives 5 March 1980.
                             DateTime dobb = DateTime.ParseExact(dob, "ddMMyyyy", null);

@@ -39,9 +39,8 @@ namespace CheckAml
             catch (Exception ex)
             {
                 Functions funct = new Functions();
-                // Only the inner exception is logged, which is null when the failure has no inner
-                // cause.
-                funct.InsertErrorLogs("Error Log Check AML", ex.InnerException);
+                // Logs the inner exception when there is one, else the exception itself.
+                funct.InsertErrorLogs("Error Log Check AML", ex.InnerException ?? ex);
             }
 
         }
@@ -56,7 +55,7 @@ namespace CheckAml
             }
             catch (Exception ex)
             {
-                function.InsertErrorLogs("Error Log OnStart CheckAML Service", ex.InnerException);
+                function.InsertErrorLogs("Error Log OnStart CheckAML Service", ex.InnerException ?? ex);
                 timer.Enabled = false;
             }
 
@@ -72,7 +71,7 @@ namespace CheckAml
             }
             catch (Exception ex)
             {
-                function.InsertErrorLogs("Error Log OnStop CheckAML Service", ex.InnerException);
+                function.InsertErrorLogs("Error Log OnStop CheckAML Service", ex.InnerException ?? ex);
                 timer.Enabled = false;
             }
         }
@@ -123,7 +122,7 @@ namespace CheckAml
             }
             catch (Exception ex)
             {
-                function.InsertErrorLogs("Error Log CheckAMLProcess", ex.InnerException);
+                function.InsertErrorLogs("Error Log CheckAMLProcess", ex.InnerException ?? ex);
             }
         }
 
