@@ -32,6 +32,11 @@ namespace SqlServer
         static readonly Regex GoLine = new Regex(@"\GGO[ \t]*(\r?\n|$)", Options);
         readonly SqliteConnection connection;
 
+        static Database()
+        {
+            SqliteFunction.RegisterFunction(typeof(ServerProperty));
+        }
+
         public Database(string file)
         {
             connection = new SqliteConnection("Data Source=" + file);
@@ -300,6 +305,16 @@ namespace SqlServer
                 }
             }
             return sql.Length;
+        }
+    }
+
+    /// <summary>SERVERPROPERTY, of which EF6 asks for EngineEdition: 3, an on-premises edition, not Azure.</summary>
+    [SqliteFunction(Name = "serverproperty", Arguments = 1, FuncType = FunctionType.Scalar)]
+    class ServerProperty : SqliteFunction
+    {
+        public override object Invoke(object[] args)
+        {
+            return string.Equals(Convert.ToString(args[0]), "EngineEdition", StringComparison.OrdinalIgnoreCase) ? (object)3L : null;
         }
     }
 }

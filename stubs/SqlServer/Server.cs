@@ -244,6 +244,7 @@ namespace SqlServer
                         }
                     }
                 case 0x6A: // DECIMALN
+                case 0x6C: // NUMERICN, as SqlClient sends a decimal
                     {
                         r.ReadBytes(2);
                         byte scale = r.ReadByte();
