@@ -174,9 +174,8 @@ namespace CheckAml
                             // whole run. Example: "05031980" gives 5 March 1980.
                             DateTime dobb = DateTime.ParseExact(dob, "ddMMyyyy", null);
                             // Builds the date as the XML spells it, e.g. "March 05, 1980". The
-                            // month name comes from the current culture, so a non-English culture
-                            // changes the text and stops full-date matches.
-                            string mydob = dobb.ToString("MMMM") + " " + dobb.ToString("dd, yyyy");
+                            // month name is taken in English whatever the current culture.
+                            string mydob = dobb.ToString("MMMM", System.Globalization.CultureInfo.InvariantCulture) + " " + dobb.ToString("dd, yyyy");
                            
 
                             // A customer matches a Cyprus entity on first and last name, or on
@@ -265,6 +264,7 @@ namespace CheckAml
                 DataContext db = new DataContext();
                 XmlDocument xDoc = new XmlDocument();
                 AML_Config amlconstant = db.MAML_Config.FirstOrDefault();
+                db.Dispose();
                 string xmlpath = "";
                 if (amlconstant.XMLPath == null)
                 {
@@ -307,6 +307,7 @@ namespace CheckAml
                 
                 DataContext db = new DataContext();
                 AML_Config amlconstant = db.MAML_Config.FirstOrDefault();
+                db.Dispose();
 
                 InsertLogs("checkSrvMaintenanceAndProcess", "START service name = " + srvName);
                 //update srvName with srv_dateProcessed

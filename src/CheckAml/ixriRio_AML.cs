@@ -80,6 +80,9 @@ namespace CheckAml
         {
             try
             {
+                // The timer is stopped for the length of the pass, so a slow pass is not
+                // overlapped by the next tick; each path below enables it again.
+                timer.Enabled = false;
                 DataContext context = new DataContext();
                 timerTick++;
                 function.InsertLogs("PROCESS", "IN CURRENT TICK = " + timerTick);
@@ -103,7 +106,7 @@ namespace CheckAml
                     {
                         var dBModelLoadAMLID = function.GetLastAMLID();
                         // First() throws when MSystemIDs is empty; the catch below then logs and
-                        // the timer stays enabled.
+                        // enables the timer again.
                         var XMLLoadAMLID = context.MSystemIDs.Select(o => o.LastAMLID).First();
                         // Screening runs only when the two IDs differ, so an unchanged list costs
                         // just the comparison.
@@ -114,15 +117,17 @@ namespace CheckAml
                         }
                     }
                 }
+                context.Dispose();
 
                 function.InsertLogs("PROCESS", "OUT isProcessON = " + isProcessON.ToString() + " NEXT TICK = " + (timerTick + 1) + " IN " + timer.Interval + " ms");
-                // Re-enabling keeps the timer running after the new Interval is set.
+                // Re-enabling starts the new Interval once this pass is done.
                 timer.Enabled = true;
 
             }
             catch (Exception ex)
             {
                 function.InsertErrorLogs("Error Log CheckAMLProcess", ex.InnerException ?? ex);
+                timer.Enabled = true;
             }
         }
 

@@ -1,5 +1,12 @@
 using System;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using static CheckAml.Tests.TestDatabase;
 
@@ -84,6 +91,58 @@ namespace CheckAml.Tests
             Assert.Contains("AML Found and Inactive for User 105", logs);
             Assert.Contains("AML Found and already blocked for User 106", logs);
             Assert.Equal(1003, Scalar("SELECT LastAMLID FROM SystemIDs"));
+        }
+
+        [Fact]
+        public void FullDateOfBirthMatchesUnderAGreekCulture()
+        {
+            Configure(WriteSanctions(SeanONeil), lastAMLID: 1000);
+            AddCustomer(101, "CY-90001", "Sean", "O'Neil", "05031980");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("el-GR");
+            try
+            {
+                HostedService.Tick();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            Assert.Equal("BLOCKED", Scalar("SELECT Status FROM user_master WHERE UserID = 101"));
+        }
+
+        [Fact]
+        public async Task SlowTickIsNotOverlappedByTheNext()
+        {
+            // The list is served from here: the pass waits for it while later ticks fall due.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Configure("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/", lastAMLID: 1003);
+            Execute("UPDATE AML_Config SET srv_MsTimeDelay = 200");
+            var service = new HostedService();
+            service.Start();
+            int ticks;
+
+            Task tick = Task.Run(() => service.CheckAMLProcess(null, EventArgs.Empty));
+            using (TcpClient client = listener.AcceptTcpClient())
+            using (var reader = new StreamReader(client.GetStream()))
+            {
+                Thread.Sleep(1000);
+                ticks = Regex.Matches(Logs(), "IN CURRENT TICK").Count;
+                while (reader.ReadLine() != "")
+                {
+                }
+                byte[] list = File.ReadAllBytes(WriteSanctions(SeanONeil));
+                byte[] head = System.Text.Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: " + list.Length + "\r\n\r\n");
+                client.GetStream().Write(head, 0, head.Length);
+                client.GetStream().Write(list, 0, list.Length);
+            }
+            listener.Stop();
+            await tick;
+            service.Stop();
+
+            Assert.Equal(1, ticks);
         }
 
         [Fact]
