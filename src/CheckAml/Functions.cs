@@ -126,7 +126,7 @@ namespace CheckAml
                     SystemIDs systemid = db.MSystemIDs.FirstOrDefault();
                     // This sets the protocol for the whole process, not just this call.
                     System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-                    var currentlastAMLID = Convert.ToInt32(systemid.LastAMLID);
+                    var storedLastAMLID = systemid.LastAMLID;
 
                     //Load XML document
                     XmlDocument xDoc = new XmlDocument();

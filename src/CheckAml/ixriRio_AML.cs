@@ -104,16 +104,16 @@ namespace CheckAml
 
                     if (isProcessON)
                     {
-                        var dBModelLoadAMLID = function.GetLastAMLID();
+                        var xmlLastAMLID = function.GetLastAMLID();
                         // First() throws when MSystemIDs is empty; the catch below then logs and
                         // enables the timer again.
-                        var XMLLoadAMLID = context.MSystemIDs.Select(o => o.LastAMLID).First();
+                        var dbLastAMLID = context.MSystemIDs.Select(o => o.LastAMLID).First();
                         // Screening runs only when the two IDs differ, so an unchanged list costs
                         // just the comparison.
-                        if (dBModelLoadAMLID != XMLLoadAMLID)
+                        if (xmlLastAMLID != dbLastAMLID)
                         {
                             function.InsertLogs("CheckAML", "XML Modified Check New Entities");
-                            function.CheckAml(dBModelLoadAMLID);
+                            function.CheckAml(xmlLastAMLID);
                         }
                     }
                 }
