@@ -210,12 +210,12 @@ namespace CheckAml
                                             // just below, because h is tracked by the same
                                             // context.
                                             h.Status = "BLOCKED";
-                                            User_Blocked_AML usermasterAltered = new User_Blocked_AML();
-                                            usermasterAltered.UserID = h.UserID;
-                                            usermasterAltered.EntityID = ENTID;
-                                            usermasterAltered.Status = "Active";
-                                            usermasterAltered.Datecreated = System.DateTime.Now.ToString("yyyyMMddHHmmss");
-                                            db.MUser_Blocked_AML.Add(usermasterAltered);
+                                            User_Blocked_AML userBlocked = new User_Blocked_AML();
+                                            userBlocked.UserID = h.UserID;
+                                            userBlocked.EntityID = ENTID;
+                                            userBlocked.Status = "Active";
+                                            userBlocked.Datecreated = System.DateTime.Now.ToString("yyyyMMddHHmmss");
+                                            db.MUser_Blocked_AML.Add(userBlocked);
                                             // Saving after each new block means blocks found
                                             // before a later failure stay committed.
                                             db.SaveChanges();
@@ -350,8 +350,8 @@ namespace CheckAml
                                 
 
                                 //find current service
-                                Predicate<WindowsServiceDescription> IsDeveloperPredicate = delegate (WindowsServiceDescription WindowsServiceDescription) { return WindowsServiceDescription.srv_name == srvName; };
-                                WindowsServiceDescription currentService = servicesList.Find(IsDeveloperPredicate);
+                                Predicate<WindowsServiceDescription> IsCurrentServicePredicate = delegate (WindowsServiceDescription candidate) { return candidate.srv_name == srvName; };
+                                WindowsServiceDescription currentService = servicesList.Find(IsCurrentServicePredicate);
 
                                 string rs="";
                                 if (currentService != null)
@@ -391,7 +391,7 @@ namespace CheckAml
                                         {
                                             
                                             //find tempService by priority
-                                            Predicate<WindowsServiceDescription> IsHighPriorityPredicate = delegate (WindowsServiceDescription WindowsServiceDescription) { return WindowsServiceDescription.priority == i; };
+                                            Predicate<WindowsServiceDescription> IsHighPriorityPredicate = delegate (WindowsServiceDescription candidate) { return candidate.priority == i; };
                                              tempService = servicesList.Find(IsHighPriorityPredicate);
                                             if(tempService!=null){
                                                 //findout if tempService is ON or OFF
