@@ -37,8 +37,6 @@ namespace CheckAml
                     // elsewhere.
                     string sqlDate = System.DateTime.Now.ToString("yyMMddHHmmss");
 
-                    string applicationname = this.srvName;
-
                     using (SqlConnection mycon = new SqlConnection(Logsconnection))
                     {
                         string sql = "Insert into Modules_Logs(ApplicationName,FunctionName,Description,Date) Values(@ApplicationName,@FunctionName,@Description,@DateLog)";
@@ -53,7 +51,7 @@ namespace CheckAml
 
                         mycmd.CommandText = sql;
                         mycmd.Parameters.Clear();
-                        mycmd.Parameters.AddWithValue("@ApplicationName", applicationname);
+                        mycmd.Parameters.AddWithValue("@ApplicationName", this.srvName);
                         mycmd.Parameters.AddWithValue("@FunctionName", Function);
                         mycmd.Parameters.AddWithValue("@Description", Text);
                         mycmd.Parameters.AddWithValue("@DateLog", sqlDate);
@@ -84,8 +82,6 @@ namespace CheckAml
                 {
                     string sqlDate = System.DateTime.Now.ToString("yyMMddHHmmss");
 
-                    string applicationname = this.srvName;
-
                     using (SqlConnection mycon = new SqlConnection(Logsconnection))
                     {
                         string sql = "Insert into Modules_Logs(ApplicationName,FunctionName,Description,Date) Values(@ApplicationName,@FunctionName,@Description,@DateLog)";
@@ -99,9 +95,9 @@ namespace CheckAml
 
                         mycmd.CommandText = sql;
                         mycmd.Parameters.Clear();
-                        mycmd.Parameters.AddWithValue("@ApplicationName", applicationname);
+                        mycmd.Parameters.AddWithValue("@ApplicationName", this.srvName);
                         mycmd.Parameters.AddWithValue("@FunctionName", FunctionName);
-                        mycmd.Parameters.AddWithValue("@Description", (exception.Message));
+                        mycmd.Parameters.AddWithValue("@Description", exception.Message);
                         mycmd.Parameters.AddWithValue("@DateLog", sqlDate);
                         mycmd.ExecuteNonQuery();
                     }
@@ -155,8 +151,7 @@ namespace CheckAml
 
                     //List of Users
                     string query = "";
-                    List<User_Master> users = new List<User_Master>();
-                    users = db.MUser_Master.ToList();
+                    List<User_Master> users = db.MUser_Master.ToList();
                     InsertLogs("CheckAML", "Getting all users : " + users.Count);
                     foreach (User_Master h in users)
                     {
@@ -283,7 +278,7 @@ namespace CheckAml
                 string query = "descendant::Entities";
                 XmlNodeList xnodes = root.SelectNodes(query);
 
-                return Convert.ToInt32((xnodes[0]).SelectSingleNode("Ent_ID").InnerText);
+                return Convert.ToInt32(xnodes[0].SelectSingleNode("Ent_ID").InnerText);
 
             }
             catch (Exception ex)
@@ -529,11 +524,6 @@ namespace CheckAml
             {
                 InsertLogs("pushBOModuleNotification", "START notification : " + serializeToJSON(notification));
                 conn = new SqlConnection(Logsconnection);
-                string module_name = notification.module_name;
-                string subject = notification.subject;
-                string body = notification.body;
-                int priority = notification.priority;
-                string date = notification.date;
                 bool isNotificationPopUp = true;
                 bool isRead = false;
 
@@ -561,11 +551,11 @@ namespace CheckAml
                 oCmd.CommandText = SqlQuery;
 
                 oCmd.Parameters.Clear();
-                oCmd.Parameters.AddWithValue("@module_name", module_name);
-                oCmd.Parameters.AddWithValue("@subject", subject);
-                oCmd.Parameters.AddWithValue("@body", body);
-                oCmd.Parameters.AddWithValue("@priority", priority);
-                oCmd.Parameters.AddWithValue("@date", date);
+                oCmd.Parameters.AddWithValue("@module_name", notification.module_name);
+                oCmd.Parameters.AddWithValue("@subject", notification.subject);
+                oCmd.Parameters.AddWithValue("@body", notification.body);
+                oCmd.Parameters.AddWithValue("@priority", notification.priority);
+                oCmd.Parameters.AddWithValue("@date", notification.date);
                 oCmd.Parameters.AddWithValue("@isNotificationPopUp", isNotificationPopUp);
                 oCmd.Parameters.AddWithValue("@isRead", isRead);
              
@@ -772,7 +762,7 @@ namespace CheckAml
 
         private Boolean doContinueProcess(string status)
         {
-            return (status.Trim().ToUpper().Equals("ON")) ? true : false;
+            return status.Trim().ToUpper().Equals("ON");
         }
         private string serializeToJSON(object obj) { //convert object to json string
             return JsonConvert.SerializeObject(obj);
